@@ -19,7 +19,7 @@ class AbortSetup : Exception {
 // 進行中画面（AllowClose が false の間はユーザーが閉じられない）
 class ProgressForm : Form {
     public ProgressBar Bar;
-    public Label Text1;
+    public Label StatusLabel;
     public bool AllowClose;
     public ProgressForm() {
         Text = "Movi×Hack のインストール";
@@ -30,10 +30,10 @@ class ProgressForm : Form {
         ClientSize = new Size(460, 120);
         Font = new Font("Yu Gothic UI", 9.5f);
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
-        Text1 = new Label() { Left = 20, Top = 20, Width = 420, Height = 24, Text = "準備しています…" };
+        StatusLabel = new Label() { Left = 20, Top = 20, Width = 420, Height = 24, Text = "準備しています…" };
         Bar = new ProgressBar() { Left = 20, Top = 54, Width = 420, Height = 22, Minimum = 0, Maximum = 1000 };
         Label note = new Label() { Left = 20, Top = 86, Width = 420, Height = 20, ForeColor = Color.DimGray, Text = "そのままお待ちください（数分かかることがあります）" };
-        Controls.Add(Text1);
+        Controls.Add(StatusLabel);
         Controls.Add(Bar);
         Controls.Add(note);
     }

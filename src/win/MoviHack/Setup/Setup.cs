@@ -141,7 +141,7 @@ static class Setup
         {
             ui.BeginInvoke((MethodInvoker)delegate
             {
-                ui.Text1.Text = text;
+                ui.StatusLabel.Text = text;
                 if(ratio >= 0)
                     ui.Bar.Value = Math.Max(0, Math.Min(1000, (int)(ratio * 1000)));
             });
